@@ -1,0 +1,6 @@
+using Base;
+using PELRAVIA;
+
+namespace Messaging
+{
+}
