@@ -56,6 +56,13 @@ namespace Messaging
         string ToStringForLog();
     }
 
+    /// <summary>
+    /// A message implementing this interface is left out of the SENT and GOT trace.
+    /// </summary>
+    public interface IMutedMessage
+    {
+    }
+
     public interface IPrettyPrintMessage
     {
         string ToPrettyString();

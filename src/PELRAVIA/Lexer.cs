@@ -111,6 +111,14 @@ namespace PELRAVIA {
 		}
 	}
 
+	/// <summary>
+	/// Raised when a document's version is not one this reader knows.
+	/// </summary>
+	public class InvalidDocumentVersionException : Exception {
+		public InvalidDocumentVersionException(uint version) : base("Invalid document version: V" + version) {
+		}
+	}
+
 	internal class _Lexer {
 		StreamReader _tr;
 		int _line = 1;

@@ -32,6 +32,7 @@ namespace PELRAVIA
         ElementList = 1,
         Document = 2,
         EndOfElementList = 3,
+        MASK_Array = 0x80,
         String=0x81,
         Int32=0x82,
         Int64=0x83,

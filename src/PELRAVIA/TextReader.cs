@@ -37,8 +37,20 @@ namespace PELRAVIA {
 			return _state;
 		}
 
-		public TextReader(Stream s) {
-			_tokens = new _Lexer(s).Tokens;
+		public TextReader(Stream s) : this(new _Lexer(s).Tokens) {
+		}
+
+		internal TextReader(IEnumerator<_Token> tokens) {
+			_Init(tokens);
+		}
+
+		/// <summary>
+		/// Takes its tokens from a new source and starts again at the root.
+		/// </summary>
+		internal void _Init(IEnumerator<_Token> tokens) {
+			_tokens = tokens;
+			_states.Clear();
+			_done = false;
 			_Push(new _ParseState { Name = "", DocumentVersion = 0, DataType = DataType.Root });
 		}
 

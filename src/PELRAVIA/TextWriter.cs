@@ -185,13 +185,20 @@ namespace PELRAVIA
         /// </summary>
         public void _WriteElement(IEnumerator l, bool is_element_list)
         {
+        	_WriteElement(this, l, is_element_list);
+        }
+        /// <summary>
+        /// The same for any IWriter, so that BinaryWriter.WriteElement takes the same items.
+        /// </summary>
+        internal static void _WriteElement(IWriter w, IEnumerator l, bool is_element_list)
+        {
         	do {
 	        	l.MoveNext();
 	        	DataType ty = (DataType)l.Current;
 	        	// This writes a closing brace and returns. The nested callers below then call
 	        	// WriteEndElementList again, so each list gets two closing calls.
 	        	if(ty == DataType.EndOfElementList) {
-	        		WriteEndElementList();
+	        		w.WriteEndElementList();
 	        		return;
 	        	}
 	        	l.MoveNext();
@@ -199,50 +206,50 @@ namespace PELRAVIA
 	        	switch(ty) {
 		        case DataType.Int32:
 		        	l.MoveNext();
-		        	WriteInt32(label, (int)l.Current);
+		        	w.WriteInt32(label, (int)l.Current);
 		        	break;
 		        case DataType.Int64:
 		        	l.MoveNext();
 		        	if(l.Current is ulong)
-		        		WriteUInt64(label, (ulong)l.Current);
+		        		((TextWriter)w).WriteUInt64(label, (ulong)l.Current);
 		        	else
-		        		WriteInt64(label, (long)l.Current);
+		        		w.WriteInt64(label, (long)l.Current);
 		        	break;
 		        case DataType.Boolean:
 		        	l.MoveNext();
-		        	WriteBoolean(label, (bool)l.Current);
+		        	w.WriteBoolean(label, (bool)l.Current);
 		        	break;
 		        case DataType.Double:
 		        	l.MoveNext();
-		        	WriteDouble(label, (double)l.Current);
+		        	w.WriteDouble(label, (double)l.Current);
 		        	break;
 		        case DataType.Sooid:
 			        l.MoveNext();
-		        	WriteSooid(label, (Sooid)l.Current);
+		        	w.WriteSooid(label, (Sooid)l.Current);
 		        	break;
 		        case DataType.Guid:
 			        l.MoveNext();
-		        	WriteGuid(label, (Guid)l.Current);
+		        	w.WriteGuid(label, (Guid)l.Current);
 		        	break;
 		        case DataType.String:
 		        	l.MoveNext();
-		        	WriteString(label, (string)l.Current);
+		        	w.WriteString(label, (string)l.Current);
 		        	break;
 		        case DataType.ByteStream:
 		        	l.MoveNext();
-		        	WriteByteStream(label, (byte[])l.Current);
+		        	w.WriteByteStream(label, (byte[])l.Current);
 		        	break;
 		        case DataType.ElementList:
-		        	WriteBeginElementList(label);
-		        	_WriteElement(l, true);
-		        	WriteEndElementList();
+		        	w.WriteBeginElementList(label);
+		        	_WriteElement(w, l, true);
+		        	w.WriteEndElementList();
 		        	break;
 		        case DataType.Document:
 		        	l.MoveNext();
 		        	// Accepts a version boxed as either uint or int.
-		        	WriteBeginDocument(label, l.Current is uint ? (uint)l.Current : (uint)(int)l.Current);
-		        	_WriteElement(l, true);
-		        	WriteEndElementList();
+		        	w.WriteBeginDocument(label, l.Current is uint ? (uint)l.Current : (uint)(int)l.Current);
+		        	_WriteElement(w, l, true);
+		        	w.WriteEndElementList();
 		        	break;
 		        }
         	} while(is_element_list);
