@@ -168,18 +168,16 @@ namespace Messaging {
             }
             public void WriteField(string name, byte[] value) {
                 if (_state.Peek() == _State.Object) {
-                    // The Base64 text is emitted without quotes.
-                    _w.Write(name + ":new Bytes(" + Convert.ToBase64String(value) + "),");
+                    _w.Write(name + ":new Bytes('" + Convert.ToBase64String(value) + "'),");
                 } else {
-                    _w.Write("new Bytes(" + Convert.ToBase64String(value) + "),");
+                    _w.Write("new Bytes('" + Convert.ToBase64String(value) + "'),");
                 }
             }
             public void WriteField(string name, bool value) {
                 if (_state.Peek() == _State.Object) {
-                    // bool.ToString writes "True" or "False", which are not JavaScript literals.
-                    _w.Write(name + ":" + value + ",");
+                    _w.Write(name + ":" + (value ? "true" : "false") + ",");
                 } else {
-                    _w.Write(value + ",");
+                    _w.Write((value ? "true" : "false") + ",");
                 }
             }
             public void WriteField(string name, Guid value) {

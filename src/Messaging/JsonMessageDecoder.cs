@@ -24,7 +24,7 @@ namespace Messaging {
 
         /// <summary>
         /// The opening '[' is consumed here, so every later decode call starts just before an
-        /// element or the closing ']'.
+        /// element, the comma before one, or the closing ']'.
         /// </summary>
         public JsonMessageDecoder(TextReader r) {
 
@@ -51,7 +51,8 @@ namespace Messaging {
             requestid = 0;
             isfinal = true;
 
-            if (!_enu.MoveNext()) {
+            // A message after the first one follows a comma.
+            if (!_enu.MoveNext() || (_enu.Current.Type == JsonToken.TokenType.Comma && !_enu.MoveNext())) {
                 throw new JsonParseException("Couldn't read");
             }
 

@@ -206,10 +206,9 @@ namespace PELRAVIA {
 			if (_state.DataType == DataType.Root) {
 				throw new Exception("Attempting to Skip() at the root");
 			} else if (_state.DataType == DataType.ElementList || _state.DataType == DataType.Document) {
-				// The list's own end is seen while its frame is still on the stack, one deeper
-				// than now counted; Read pushes no frame for Document, so that branch ends the
-				// reading instead.
-				int olevel = _states.Count + 1;
+				// The list's own frame is already on the stack, and its end is seen while that
+				// frame is still there.
+				int olevel = _states.Count;
 				while (Read()) {
 					if (_state.DataType == DataType.EndOfElementList && _states.Count == olevel) {
 						return true;

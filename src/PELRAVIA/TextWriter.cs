@@ -195,8 +195,7 @@ namespace PELRAVIA
         	do {
 	        	l.MoveNext();
 	        	DataType ty = (DataType)l.Current;
-	        	// This writes a closing brace and returns. The nested callers below then call
-	        	// WriteEndElementList again, so each list gets two closing calls.
+	        	// This writes the list's closing brace and returns to the list's caller below.
 	        	if(ty == DataType.EndOfElementList) {
 	        		w.WriteEndElementList();
 	        		return;
@@ -242,14 +241,12 @@ namespace PELRAVIA
 		        case DataType.ElementList:
 		        	w.WriteBeginElementList(label);
 		        	_WriteElement(w, l, true);
-		        	w.WriteEndElementList();
 		        	break;
 		        case DataType.Document:
 		        	l.MoveNext();
 		        	// Accepts a version boxed as either uint or int.
 		        	w.WriteBeginDocument(label, l.Current is uint ? (uint)l.Current : (uint)(int)l.Current);
 		        	_WriteElement(w, l, true);
-		        	w.WriteEndElementList();
 		        	break;
 		        }
         	} while(is_element_list);

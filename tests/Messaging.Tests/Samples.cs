@@ -33,5 +33,10 @@ namespace Messaging.Tests
 		{
 			return PELRAVIAMessageHelper.EncodeTextMessage(m);
 		}
+
+		public static System.IO.Stream Stream(string s)
+		{
+			return new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(s));
+		}
 	}
 }
