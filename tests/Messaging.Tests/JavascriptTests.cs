@@ -29,5 +29,45 @@ namespace Messaging.Tests
 				+ "\"g\":{\"guid\":\"0f8fad5bd9cb469fa16570867728950e\"},\"id\":{\"sooid\":\"" + Sooid.Encode(new Sooid(3, "some name")) + "\"},"
 				+ "\"o\":{\"x\":1},\"sub\":{\"type\":\"Sub\",\"fields\":{\"y\":\"why\"}}}}]", json);
 		}
+
+		[Fact]
+		public void DecoderReadsTheTaggedRequestForm()
+		{
+			string hex = Sooid.Encode(new Sooid(3, "x"));
+			var dec = new JavascriptMessageDecoder(new System.IO.StringReader("5:m4:Ping1:xi3:1:ss5:hello1:bbt1:rr2.5:1:l61099511627776:"
+				+ "1:gg32:0f8fad5bd9cb469fa16570867728950e1:BB8:AAEC+v8=2:idS" + hex.Length + ":" + hex
+				+ "1:oo1:yi1:e3:subm3:Sub1:yi2:e1:aai1:i2:ee"));
+			int id;
+			var m = dec.DecodeRequest(out id);
+
+			var want = new DynamicMessage { MessageTypeName = "Ping" };
+			want.SetField("x", 3);
+			want.SetField("s", "hello");
+			want.SetField("b", true);
+			want.SetField("r", 2.5);
+			want.SetField("l", 1L << 40);
+			want.SetField("g", Samples.SomeGuid);
+			want.SetField("B", new byte[] { 0, 1, 2, 250, 255 });
+			want.SetField("id", new Sooid(3, "x"));
+			want.MakeObjectField("o").SetField("y", 1);
+			var sub = new DynamicMessage { MessageTypeName = "Sub" };
+			sub.SetField("y", 2);
+			want.SetField("sub", sub);
+			want.SetField("a", 1);
+			want.SetField("a", 2);
+			Assert.Equal(5, id);
+			Assert.Equal(Samples.Text(want), Samples.Text(m));
+		}
+
+		[Fact]
+		public void MalformedRequestsRaiseFormatExceptionAndACleanEndGivesNull()
+		{
+			int id;
+			foreach (var bad in new[] { "1:m1:T1:xz", "1:m-1:", "1:m1:T1:xi3:" })
+				Assert.Throws<FormatException>(() => new JavascriptMessageDecoder(new System.IO.StringReader(bad)).DecodeRequest(out id));
+
+			Assert.Null(new JavascriptMessageDecoder(new System.IO.StringReader("")).DecodeRequest(out id));
+			Assert.Equal(-1, id);
+		}
 	}
 }

@@ -9,22 +9,31 @@ namespace Messaging.Tests
 		[Fact]
 		public void MessagesOnOneStreamComeBackWithEveryFieldKindTheirIdsAndFlags()
 		{
-			var sw = new StringWriter();
-			var enc = new JsonMessageEncoder(sw);
-			enc.EncodeResponse(Samples.Full(), false, 9);
-			enc.EncodeRequest(new DynamicMessage { MessageTypeName = "Ping" }, 10);
-			enc.Close();
+			Samples.CheckStream(w => new JsonMessageEncoder(w), r => new JsonMessageDecoder(r));
+			Assert.Equal(Samples.Text(Samples.Full()), Samples.Text(JsonMessageHelper.DecodeTextMessage(JsonMessageHelper.EncodeTextMessage(Samples.Full()))));
+		}
 
-			var dec = new JsonMessageDecoder(new StringReader(sw.ToString()));
+		[Fact]
+		public void ABadStreamOrANullValueRaisesJsonParseException()
+		{
+			Assert.Throws<JsonParseException>(() => JsonMessageHelper.DecodeTextMessage("{ \"message:T\": { } }"));
+			Assert.Throws<JsonParseException>(() => JsonMessageHelper.DecodeTextMessage("[{ \"message:T\": { \"a\": null } }]"));
+		}
+
+		[Fact]
+		public void TypedKeysAndMissingHeaderKeysDecode()
+		{
+			var dec = new JsonMessageDecoder(new StringReader("[{ \"message:T\": { \"d:real\": \"2.5\", \"sub:Messaging.Tests.Ping\": { \"x\": 4 } } }]"));
 			int id;
 			bool isFinal;
-			var first = dec.DecodeResponse(out id, out isFinal);
-			Assert.Equal(9, id);
-			Assert.False(isFinal);
-			Assert.Equal(Samples.Text(Samples.Full()), Samples.Text(first));
-			Assert.Equal("Ping", dec.DecodeRequest(out id).MessageTypeName);
-			Assert.Equal(10, id);
-			Assert.Null(dec.DecodeMessage());
+			var m = dec.DecodeResponse(out id, out isFinal);
+
+			var want = new DynamicMessage { MessageTypeName = "T" };
+			want.SetField("d", 2.5);
+			want.SetField("sub", new Ping { X = 4 });
+			Assert.Equal(Samples.Text(want), Samples.Text(m));
+			Assert.Equal(0, id);
+			Assert.True(isFinal);
 		}
 	}
 }

@@ -26,5 +26,30 @@ namespace Messaging.Tests
 			Assert.False(isFinal);
 			Assert.Equal(want, Samples.Text(resp));
 		}
+
+		[Fact]
+		public void OnlyTheNoValidateFormsEncodeAnInvalidMessage()
+		{
+			var bad = new Ping { X = -1 };
+			Assert.Throws<System.InvalidOperationException>(() => PELRAVIAMessageHelper.EncodeBinaryMessage(bad));
+			Assert.Throws<System.InvalidOperationException>(() => PELRAVIAMessageHelper.EncodeBinaryRequest(bad, 1));
+			Assert.Throws<System.InvalidOperationException>(() => PELRAVIAMessageHelper.EncodeBinaryResponse(bad, true, 1));
+
+			int id;
+			bool isFinal;
+			Assert.Equal(-1, ((Ping)PELRAVIAMessageHelper.DecodeBinaryMessage(PELRAVIAMessageHelper.EncodeBinaryMessageNoValidate(bad))).X);
+			Assert.Equal(-1, ((Ping)PELRAVIAMessageHelper.DecodeBinaryRequest(out id, PELRAVIAMessageHelper.EncodeBinaryRequestNoValidate(bad, 3))).X);
+			Assert.Equal(3, id);
+			Assert.Equal(-1, ((Ping)PELRAVIAMessageHelper.DecodeBinaryResponse(out id, out isFinal, PELRAVIAMessageHelper.EncodeBinaryResponseNoValidate(bad, false, 4))).X);
+			Assert.Equal(4, id);
+			Assert.False(isFinal);
+		}
+
+		[Fact]
+		public void AnEndOfInputInsideAMessageRaisesParseException()
+		{
+			byte[] b = PELRAVIAMessageHelper.EncodeBinaryMessage(Samples.Full());
+			Assert.Throws<PELRAVIA.ParseException>(() => PELRAVIAMessageHelper.DecodeBinaryMessage(new MemoryStream(b, 0, b.Length / 2)));
+		}
 	}
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Messaging;
@@ -36,6 +37,68 @@ namespace Messaging.Tests
 			while (r.Read())
 				n++;
 			Assert.Equal(5, n);
+		}
+
+		[Fact]
+		public void MessagesComeBackFromThePrettyAndCompactTextForms()
+		{
+			var m = Samples.Full();
+			string pretty = PELRAVIAMessageHelper.EncodeTextMessage(m);
+
+			Assert.Equal(pretty, Samples.Text(PELRAVIAMessageHelper.DecodeTextMessage(pretty)));
+			Assert.Equal(pretty, Samples.Text(PELRAVIAMessageHelper.DecodeTextMessage(PELRAVIAMessageHelper.EncodeCompactTextMessage(m))));
+			var ms = new MemoryStream();
+			PELRAVIAMessageHelper.EncodeTextMessageToStream(m, ms);
+			ms.Position = 0;
+			Assert.Equal(pretty, Samples.Text(PELRAVIAMessageHelper.DecodeTextMessage(ms)));
+		}
+
+		[Fact]
+		public void SpecialAndTaggedLiteralsReadBack()
+		{
+			var r = new PELRAVIA.TextReader(Samples.Stream("V1 { a +inf b -inf c nan d 0x1F e 12l g 0g0f8fad5b-d9cb-469f-a165-70867728950e s 0s'3:0:x' }"));
+			r.Read();
+			Assert.Equal(1u, r.DocumentVersion);
+			r.Read();
+			Assert.Equal(double.PositiveInfinity, r.Double);
+			r.Read();
+			Assert.Equal(double.NegativeInfinity, r.Double);
+			r.Read();
+			Assert.True(double.IsNaN(r.Double));
+			r.Read();
+			Assert.Equal(31, r.Int32);
+			r.Read();
+			Assert.Equal(12L, r.Int64);
+			r.Read();
+			Assert.Equal(Samples.SomeGuid, r.Guid);
+			r.Read();
+			Assert.Equal(new Sooid(3, "x"), r.Sooid);
+		}
+
+		[Fact]
+		public void BadNumbersAndOtherVersionsAreRefused()
+		{
+			foreach (var bad in new[] { "V1 { a 1.2.3 }", "V1 { a 12l3 }" }) {
+				var r = new PELRAVIA.TextReader(Samples.Stream(bad));
+				r.Read();
+				Assert.Throws<ParseException>(() => r.Read());
+			}
+			Assert.Throws<InvalidDocumentVersionException>(() => new PELRAVIA.TextReader(Samples.Stream("V2 { }")).Read());
+		}
+
+		[Fact]
+		public void ReadUntilMarkerStopsAtTheEndOfTheMarkedList()
+		{
+			var r = new PELRAVIA.TextReader(Samples.Stream("V1 { A { x 1 B { y 2 } } C 3 }"));
+			r.Read();
+			r.Read();
+			r.Mark();
+			int n = 0;
+			while (r.ReadUntilMarker())
+				n++;
+			Assert.Equal(5, n);
+			r.Read();
+			Assert.Equal("C", r.Name);
 		}
 	}
 }

@@ -1,5 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
 using Messaging;
+using Xunit;
+
+// Base.Log.IsLoggingToConsole, Console.Error and the Trace listeners are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Messaging.Tests
 {
@@ -34,9 +41,104 @@ namespace Messaging.Tests
 			return PELRAVIAMessageHelper.EncodeTextMessage(m);
 		}
 
-		public static System.IO.Stream Stream(string s)
+		/// <summary>
+		/// Encodes a response (id 9, not final) and a request (id 10) on one stream and checks that
+		/// both come back, followed by the stream's end.
+		/// </summary>
+		public static void CheckStream(Func<TextWriter, IMessageEncoder> encoder, Func<TextReader, IMessageDecoder> decoder)
 		{
-			return new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(s));
+			var sw = new StringWriter();
+			var enc = encoder(sw);
+			enc.EncodeResponse(Full(), false, 9);
+			enc.EncodeRequest(new Ping { X = 3 }, 10);
+			enc.Close();
+
+			var dec = decoder(new StringReader(sw.ToString()));
+			int id;
+			bool isFinal;
+			var first = dec.DecodeResponse(out id, out isFinal);
+			Assert.Equal(9, id);
+			Assert.False(isFinal);
+			Assert.Equal(Text(Full()), Text(first));
+			Assert.Equal(3, ((Ping)dec.DecodeRequest(out id)).X);
+			Assert.Equal(10, id);
+			Assert.Null(dec.DecodeMessage());
 		}
+
+		public static Stream Stream(string s)
+		{
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
+		}
+
+		/// <summary>
+		/// What Base.Log wrote to System.Diagnostics.Trace while a ran.
+		/// </summary>
+		public static string Logged(Action a)
+		{
+			var sw = new StringWriter();
+			var listener = new TextWriterTraceListener(sw);
+			Trace.Listeners.Add(listener);
+			try {
+				a();
+			} finally {
+				Trace.Listeners.Remove(listener);
+			}
+			return sw.ToString();
+		}
+	}
+
+	/// <summary>
+	/// A compiled message, found by MessageTypeManager under its full name.
+	/// </summary>
+	public class Ping : IMessage
+	{
+		public int X;
+		public IMessage Obj;
+
+		public string MessageTypeName { get { return GetType().FullName; } }
+
+		public void Serialize(IMessageWriter w)
+		{
+			w.WriteField("x", X);
+			if (Obj != null)
+				w.WriteObject("obj", Obj);
+		}
+
+		public void SetField(string name, object value)
+		{
+			if (name != "x")
+				throw new UnknownFieldException(name);
+			X = (int)value;
+		}
+
+		public IMessage MakeObjectField(string name)
+		{
+			throw new UnknownFieldException(name);
+		}
+
+		public void Validate(string prefix)
+		{
+			if (X < 0)
+				throw new InvalidOperationException(prefix + ".x is negative");
+		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+	}
+
+	public class SubPing : Ping { }
+
+	public class Quiet : Ping, IMutedMessage { }
+
+	public class Custom : Ping, ICustomLogMessage
+	{
+		public string ToStringForLog() { return "custom text"; }
+	}
+
+	public class Pretty : Ping, IPrettyPrintMessage
+	{
+		public string ToPrettyString() { return "pretty " + X; }
 	}
 }
