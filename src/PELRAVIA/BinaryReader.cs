@@ -54,7 +54,7 @@ namespace PELRAVIA {
 						v.Type = _TokenType.LCurly;
 						break;
 					case DataType.Document:
-						// The text form's version token, read back by TextReader as "V1".
+						// The text form's version token, such as "V1"; the document's name is not kept.
 						name.IdentifierValue = "V" + r.ReadUInt32();
 						v.Type = _TokenType.LCurly;
 						break;
