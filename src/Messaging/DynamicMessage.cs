@@ -41,7 +41,8 @@ namespace Messaging
 		}
 
 		/// <summary>
-		/// A field's values are written in the order they were added.
+		/// A field's values are written in the order they were added; more than one go between
+		/// BeginArray and EndArray.
 		/// </summary>
 		public void Serialize(IMessageWriter writer)
 		{
@@ -51,6 +52,8 @@ namespace Messaging
 
 				var ar = kv.Value;
 
+				if (ar.Count > 1)
+					writer.BeginArray(str);
 				foreach (var v in ar)
 				{
 					switch (v.Type)
@@ -87,6 +90,8 @@ namespace Messaging
 							break;
 					}
 				}
+				if (ar.Count > 1)
+					writer.EndArray(str);
 			}
 		}
 

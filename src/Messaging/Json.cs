@@ -129,7 +129,7 @@ namespace Messaging
 
         /// <summary>
         /// A key first gets a plain string value; only after BeginArray set a list there do later
-        /// values append, so a repeated field without BeginArray replaces the earlier value.
+        /// values append, so a repeated field without BeginArray throws InvalidCastException.
         /// </summary>
         void _Add(string key, string value)
         {
@@ -238,6 +238,7 @@ namespace Messaging
             var mw = new JsonMessageWriter(sw);
             value.Serialize(mw);
             mw.FlushMessage();
+            _FixArray(name, name + ":" + value.MessageTypeName);
             _Add(name + ":" + value.MessageTypeName, sw.ToString());
         }
 

@@ -185,8 +185,9 @@ namespace Messaging
                                 case 'r':
                                     sb.Append('\r');
                                     break;
-                                // A "\s" escape adds nothing; unknown escapes are also dropped.
-                                case 's':
+                                // "\v" is the vertical tab the writer escapes; unknown escapes are dropped.
+                                case 'v':
+                                    sb.Append('\v');
                                     break;
                                 case 't':
                                     sb.Append('\t');

@@ -31,6 +31,20 @@ namespace Messaging.Tests
 		}
 
 		[Fact]
+		public void ARepeatedFieldBecomesAnArray()
+		{
+			var m = new DynamicMessage { MessageTypeName = "T" };
+			m.SetField("y", 1);
+			m.SetField("y", 2);
+			var sw = new System.IO.StringWriter();
+			var enc = new JavascriptMessageEncoder(sw);
+			enc.EncodeMessage(m);
+			enc.Close();
+
+			Assert.Equal("[1,2]", new Jint.Engine().Execute(Constructors).Evaluate("JSON.stringify(" + sw + "[0].fields.y)").ToString());
+		}
+
+		[Fact]
 		public void DecoderReadsTheTaggedRequestForm()
 		{
 			string hex = Sooid.Encode(new Sooid(3, "x"));

@@ -35,5 +35,23 @@ namespace Messaging.Tests
 			Assert.Equal(0, id);
 			Assert.True(isFinal);
 		}
+
+		[Fact]
+		public void RepeatedFieldsNestedMessagesUnderOneNameAndAVerticalTabComeBack()
+		{
+			var m = new DynamicMessage { MessageTypeName = "T" };
+			m.SetField("y", 1);
+			m.SetField("y", 2);
+			for (int i = 0; i < 2; i++) {
+				var note = new DynamicMessage { MessageTypeName = "Shop.Note" };
+				note.SetField("n", i);
+				m.SetField("Notes", note);
+			}
+			m.SetField("s", "a\vb");
+
+			string json = JsonMessageHelper.EncodeTextMessage(m);
+			Assert.Contains("\"y\": [1, 2]", json);
+			Assert.Equal(Samples.Text(m), Samples.Text(JsonMessageHelper.DecodeTextMessage(json)));
+		}
 	}
 }
