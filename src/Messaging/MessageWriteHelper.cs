@@ -158,9 +158,9 @@ namespace Messaging
 			Thread t = null;
 			lock (_lock) {
 				_stop = true;
-				// The thread and its handle are cleared only in sync mode, so Join can only take
-				// place then.
-				if (_syncwrites) {
+				// Only the mode without sync writes starts a thread; it is taken and cleared here
+				// so Join can wait for it.
+				if (!_syncwrites) {
 					t = _t;
 					_t = null;
 				}

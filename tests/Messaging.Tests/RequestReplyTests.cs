@@ -144,6 +144,38 @@ namespace Messaging.Tests
 			}
 		}
 
+		/// <summary>
+		/// An encoder whose EncodeRequest takes half a second.
+		/// </summary>
+		sealed class SlowEncoder : IMessageEncoder
+		{
+			public readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
+			public volatile bool Ended;
+
+			public void EncodeRequest(IMessage m, int requestId)
+			{
+				Entered.Set();
+				Thread.Sleep(500);
+				Ended = true;
+			}
+
+			public void EncodeResponse(IMessage m, bool isFinal, int requestId) { }
+			public void EncodeMessage(IMessage m) { }
+			public void Close() { }
+		}
+
+		[Fact]
+		public void StopDispatchingMessagesWithWaitWaitsForTheWriteInProgress()
+		{
+			var enc = new SlowEncoder();
+			var client = new MessageClient(null, enc);
+			client.SendRequest(new Ping());
+			Assert.True(enc.Entered.Wait(10000));
+			client.StopDispatchingMessages(true);
+			Assert.True(enc.Ended);
+			client.Dispose();
+		}
+
 		[Fact]
 		public void AWriteFailureReachesWriteFailure()
 		{
