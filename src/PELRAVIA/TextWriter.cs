@@ -209,8 +209,10 @@ namespace PELRAVIA
 		        	break;
 		        case DataType.Int64:
 		        	l.MoveNext();
-		        	if(l.Current is ulong)
+		        	if(l.Current is ulong && w is TextWriter)
 		        		((TextWriter)w).WriteUInt64(label, (ulong)l.Current);
+		        	else if(l.Current is ulong)
+		        		w.WriteInt64(label, unchecked((long)(ulong)l.Current));
 		        	else
 		        		w.WriteInt64(label, (long)l.Current);
 		        	break;

@@ -46,6 +46,19 @@ namespace Messaging.Tests
 		}
 
 		[Fact]
+		public void WriteElementTakesAnInt64GivenAsAULong()
+		{
+			var ms = new MemoryStream();
+			new PELRAVIA.BinaryWriter(ms).WriteElement(PELRAVIA.DataType.Int64, "x", 5UL);
+			var r = new PELRAVIA.BinaryReader(ms.ToArray());
+			r.Read();
+			Assert.True(r.Read());
+			Assert.Equal(PELRAVIA.DataType.Int64, r.DataType);
+			Assert.Equal("x", r.Name);
+			Assert.Equal(5L, r.Int64);
+		}
+
+		[Fact]
 		public void AnEndOfInputInsideAMessageRaisesParseException()
 		{
 			byte[] b = PELRAVIAMessageHelper.EncodeBinaryMessage(Samples.Full());
