@@ -35,8 +35,9 @@ namespace Messaging
             }
 
             // DynamicMessage results are not cached, so each call for an unknown name searches the
-            // assemblies again.
-            if (tp==null)
+            // assemblies again. A type that is no message, or has no public parameterless
+            // constructor, counts as unknown and is never constructed.
+            if (tp==null || !typeof(IMessage).IsAssignableFrom(tp) || tp.GetConstructor(Type.EmptyTypes)==null)
             {
                 DynamicMessage dynm=new DynamicMessage();
                 
@@ -47,8 +48,6 @@ namespace Messaging
                 return dynm;
             }
 
-            // Needs a public parameterless constructor; without one cons is null and the cached
-            // factory throws on every call.
             ConstructorInfo cons=tp.GetConstructor(Type.EmptyTypes);
 
             MessageInstantiateFunction func2=delegate() { return (IMessage)cons.Invoke(__emptyobjects); };

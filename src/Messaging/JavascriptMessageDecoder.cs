@@ -247,7 +247,7 @@ namespace Messaging {
         }
 
         double _ReadRealToColon() {
-            return double.Parse(_ReadToColon(), NumberStyles.Number, CultureInfo.InvariantCulture);
+            return double.Parse(_ReadToColon(), NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
         }
         #endregion
     }

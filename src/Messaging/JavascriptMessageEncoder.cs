@@ -145,9 +145,9 @@ namespace Messaging {
 
             public void WriteField(string name, int value) {
                 if (_state.Peek() == _State.Object) {
-                    _w.Write(name + ":" + value + ",");
+                    _w.Write(name + ":" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",");
                 } else {
-                    _w.Write(value + ",");
+                    _w.Write(value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",");
                 }
             }
             public void WriteField(string name, string value) {
@@ -159,11 +159,11 @@ namespace Messaging {
             }
             public void WriteField(string name, double value) {
                 if (_state.Peek() == _State.Object) {
-                    // The double is formatted with the current culture. Where the decimal
-                    // separator is a comma, the emitted expression changes meaning.
-                    _w.Write(name + ":new Real(" + value + "),");
+                    // The double is formatted in the invariant culture, so its decimal separator
+                    // is always a dot.
+                    _w.Write(name + ":new Real(" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "),");
                 } else {
-                    _w.Write("new Real(" + value + "),");
+                    _w.Write("new Real(" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "),");
                 }
             }
             public void WriteField(string name, byte[] value) {
@@ -196,9 +196,9 @@ namespace Messaging {
             }
             public void WriteField(string name, long value) {
                 if (_state.Peek() == _State.Object) {
-                    _w.Write(name + ":new Integer64(" + value + "),");
+                    _w.Write(name + ":new Integer64(" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "),");
                 } else {
-                    _w.Write("new Integer64(" + value + "),");
+                    _w.Write("new Integer64(" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "),");
                 }
             }
 

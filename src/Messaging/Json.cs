@@ -117,10 +117,13 @@ namespace Messaging
                         sb.Append("\\t");
                         break;
                     case '\v':
-                        sb.Append("\\v");
+                        sb.Append("\\u000b");
                         break;
                     default:
-                        sb.Append(c);
+                        if (c < ' ')
+                            sb.Append("\\u" + ((int)c).ToString("x4"));
+                        else
+                            sb.Append(c);
                         break;
                 }
             }
@@ -151,7 +154,7 @@ namespace Messaging
 
         public void WriteField(string name, Int32 value)
         {
-            _Add(name, value.ToString());
+            _Add(name, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public void WriteField(string name, String value)
@@ -177,8 +180,8 @@ namespace Messaging
         {
             _FixArray(name, name + ":real");
             // The number is written as a quoted string under a ":real" key so the reader knows the
-            // type.
-            _Add(name + ":real", _Escape(value.ToString()));
+            // type, in the invariant culture that the reader parses.
+            _Add(name + ":real", _Escape(value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         public void WriteField(string name, Byte[] value)
@@ -216,7 +219,7 @@ namespace Messaging
         public void WriteField(string name, Int64 value)
         {
             _FixArray(name, name + ":long");
-            _Add(name + ":long", _Escape(value.ToString()));
+            _Add(name + ":long", _Escape(value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace Messaging
 {
@@ -133,19 +134,19 @@ namespace Messaging
                     {
                         numbuilder.Append(ch);
                         ch = _Read();
-                        // A number right at the end of input is dropped, since no token is yielded
-                        // after it.
+                        // A number right at the end of input is still yielded below.
                         if (ch == (char)0)
-                            yield break;
+                            break;
                     }
                     var s = numbuilder.ToString();
                     haveChar = true;
-                    // A dot or exponent makes a double; anything else must fit Int32, or Parse
-                    // throws OverflowException. Parse uses the current culture.
-                    if (s.Contains(".") || s.Contains("e") || s.Contains("E"))
-                        yield return new JsonToken { Type = JsonToken.TokenType.Double, Double = Double.Parse(s) };
+                    // A dot or exponent makes a double, and so does an integer beyond Int32. Both
+                    // parse in the invariant culture.
+                    int i;
+                    if (s.Contains(".") || s.Contains("e") || s.Contains("E") || !Int32.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
+                        yield return new JsonToken { Type = JsonToken.TokenType.Double, Double = Double.Parse(s, CultureInfo.InvariantCulture) };
                     else
-                        yield return new JsonToken { Type = JsonToken.TokenType.Integer, Integer = Int32.Parse(s) };
+                        yield return new JsonToken { Type = JsonToken.TokenType.Integer, Integer = i };
                 }
                 else if (ch == '\"')
                 {
@@ -185,7 +186,7 @@ namespace Messaging
                                 case 'r':
                                     sb.Append('\r');
                                     break;
-                                // "\v" is the vertical tab the writer escapes; unknown escapes are dropped.
+                                // "\v" is read as a vertical tab; unknown escapes are dropped.
                                 case 'v':
                                     sb.Append('\v');
                                     break;

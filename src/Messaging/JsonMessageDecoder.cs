@@ -288,7 +288,7 @@ namespace Messaging {
                             return;
 
                         case "real":
-                            ret.SetField(key, double.Parse(_enu.Current.String));
+                            ret.SetField(key, double.Parse(_enu.Current.String, System.Globalization.CultureInfo.InvariantCulture));
                             return;
                     }
 

@@ -97,6 +97,11 @@ namespace Messaging {
 
                 Base.Log.WriteError(string.Format("Invalid Type while decoding message: {0}", this._r.GetAttribute("type")));
 
+                // An empty element has no end tag, so there is nothing more to eat.
+                if (this._r.IsEmptyElement) {
+                    return null;
+                }
+
                 // eat the rest of this message, so we are back in sync with the message stream
                 while (this._r.Read()) {
                     // The element name and its depth must both match, so a nested element with the
@@ -117,8 +122,8 @@ namespace Messaging {
         }
 
         /// <summary>
-        /// Reads child elements until the end tag named mname appears. A child whose end tag
-        /// carries that same name would end the read early.
+        /// Reads child elements until the end tag named mname appears at the message's own depth,
+        /// so a child with that same name does not end the read early.
         /// </summary>
         void DecodeIntoMessage(IMessage m) {
 
@@ -129,6 +134,7 @@ namespace Messaging {
             int depth;
 
             string mname = this._r.Name;
+            int mdepth = this._r.Depth;
 
             isempty = this._r.IsEmptyElement;
 
@@ -149,11 +155,12 @@ namespace Messaging {
 
                         subm = null;
 
-                        // A nested object the message does not recognise is not read at all. Its
-                        // child elements are then read as fields of the outer message.
+                        // A nested object the message does not recognise is read into a message
+                        // that is then dropped, so its child elements are skipped.
                         try {
                             subm = m.MakeObjectField(this._r.Name);
                         } catch (UnknownFieldException ex) {
+                            subm = new DynamicMessage();
                         }
 
                         if (subm != null) {
@@ -176,6 +183,9 @@ namespace Messaging {
                             depth = this._r.Depth;
 
                             Base.Log.WriteError(string.Format("Invalid Type while decoding message: {0}", stype));
+                            if (this._r.IsEmptyElement) {
+                                continue;
+                            }
                             // eat the rest of this message, so we are back in sync with the message stream
                             while (this._r.Read()) {
                                 if (this._r.NodeType == XmlNodeType.EndElement) {
@@ -217,7 +227,7 @@ namespace Messaging {
                     if (stype != null) {
 
                         try {
-                            m.SetField(this._r.Name, double.Parse(stype));
+                            m.SetField(this._r.Name, double.Parse(stype, System.Globalization.CultureInfo.InvariantCulture));
                         } catch (UnknownFieldException) {
                         }
 
@@ -311,7 +321,7 @@ namespace Messaging {
                     name = this._r.Name;
 
                     // An element such as <name/> or <name></name> yields "". After Read the reader
-                    // sits on the end tag, and the check below uses that end tag's name.
+                    // sits on the end tag, which the check below tells from the message's own by depth.
                     if (this._r.IsEmptyElement) {
                         try {
                             m.SetField(this._r.Name, "");
@@ -319,7 +329,7 @@ namespace Messaging {
                         }
                     } else if (this._r.Read()) {
 
-                        if (this._r.NodeType == XmlNodeType.Text) {
+                        if (this._r.NodeType == XmlNodeType.Text || this._r.NodeType == XmlNodeType.Whitespace || this._r.NodeType == XmlNodeType.SignificantWhitespace) {
                             try {
                                 m.SetField(name, this._r.Value);
                             } catch (UnknownFieldException) {
@@ -340,7 +350,7 @@ namespace Messaging {
                 }
 
                 if (this._r.NodeType == XmlNodeType.EndElement) {
-                    if (this._r.Name == mname) {
+                    if (this._r.Name == mname && this._r.Depth == mdepth) {
                         return;
                     }
                 }

@@ -130,7 +130,7 @@ namespace Messaging {
 
         public void WriteField(string name, int value) {
             this._xw.WriteStartElement(name);
-            this._xw.WriteAttributeString("integer", value.ToString());
+            this._xw.WriteAttributeString("integer", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             this._xw.WriteEndElement();
         }
 
@@ -171,9 +171,8 @@ namespace Messaging {
 
         public void WriteField(string name, double value) {
             this._xw.WriteStartElement(name);
-            // The number is formatted with the current culture, while the decoder parses it with
-            // double.Parse, so both sides must share the same culture.
-            this._xw.WriteAttributeString("real", value.ToString());
+            // The number is formatted in the invariant culture, which the decoder parses.
+            this._xw.WriteAttributeString("real", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             this._xw.WriteEndElement();
         }
 
@@ -202,7 +201,7 @@ namespace Messaging {
         }
         public void WriteField(string name, long value) {
             this._xw.WriteStartElement(name);
-            this._xw.WriteAttributeString("integer64", value.ToString());
+            this._xw.WriteAttributeString("integer64", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             this._xw.WriteEndElement();
         }
 

@@ -30,6 +30,7 @@ namespace Messaging.Tests
 
 			var unknown = Assert.IsType<DynamicMessage>(MessageTypeManager.GetInstance("No.Such.Type"));
 			Assert.Equal("No.Such.Type", unknown.MessageTypeName);
+			Assert.IsType<DynamicMessage>(MessageTypeManager.GetInstance("System.Text.StringBuilder"));
 		}
 	}
 }

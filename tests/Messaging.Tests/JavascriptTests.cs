@@ -31,6 +31,20 @@ namespace Messaging.Tests
 		}
 
 		[Fact]
+		public void RealsAreWrittenAndReadTheSameInAnyCulture()
+		{
+			var sw = new System.IO.StringWriter();
+			Samples.InSwedish(() => new JavascriptMessageEncoder(sw).EncodeMessage(Samples.Full()));
+			Assert.Equal("-42 2.5", new Jint.Engine().Execute(Constructors).Evaluate("var f = (" + sw + "])[0].fields; f.i + ' ' + f.d.real").ToString());
+
+			int id;
+			var d = new JavascriptMessageDecoder(new System.IO.StringReader("1:m1:T1:dr2.5e-7:e")).DecodeRequest(out id);
+			var want = new DynamicMessage { MessageTypeName = "T" };
+			want.SetField("d", 2.5e-7);
+			Assert.Equal(Samples.Text(want), Samples.Text(d));
+		}
+
+		[Fact]
 		public void ARepeatedFieldBecomesAnArray()
 		{
 			var m = new DynamicMessage { MessageTypeName = "T" };

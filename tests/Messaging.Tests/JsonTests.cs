@@ -53,5 +53,26 @@ namespace Messaging.Tests
 			Assert.Contains("\"y\": [1, 2]", json);
 			Assert.Equal(Samples.Text(m), Samples.Text(JsonMessageHelper.DecodeTextMessage(json)));
 		}
+
+		[Fact]
+		public void NumbersAreWrittenAndReadTheSameInAnyCultureAndAtTheEndOfInput()
+		{
+			var lexer = new JsonLexer(new StringReader("12")).GetEnumerator();
+			Assert.True(lexer.MoveNext());
+			Assert.Equal(12, lexer.Current.Integer);
+
+			string json = null;
+			Samples.InSwedish(() => json = JsonMessageHelper.EncodeTextMessage(Samples.Full()));
+			Assert.Equal(Samples.Text(Samples.Full()), Samples.Text(JsonMessageHelper.DecodeTextMessage(json)));
+
+			Samples.InSwedish(() => {
+				var d = JsonMessageHelper.DecodeTextMessage("[{ \"message:T\": { \"d:real\": \"2.5\", \"e\": 0.5, \"n\": 3000000000 } }]");
+				var want = new DynamicMessage { MessageTypeName = "T" };
+				want.SetField("d", 2.5);
+				want.SetField("e", 0.5);
+				want.SetField("n", 3e9);
+				Assert.Equal(Samples.Text(want), Samples.Text(d));
+			});
+		}
 	}
 }

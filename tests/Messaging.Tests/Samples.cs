@@ -65,6 +65,20 @@ namespace Messaging.Tests
 			Assert.Null(dec.DecodeMessage());
 		}
 
+		/// <summary>
+		/// Runs a where the decimal separator is a comma and the minus sign is U+2212.
+		/// </summary>
+		public static void InSwedish(Action a)
+		{
+			var was = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+			try {
+				a();
+			} finally {
+				System.Globalization.CultureInfo.CurrentCulture = was;
+			}
+		}
+
 		public static Stream Stream(string s)
 		{
 			return new MemoryStream(Encoding.UTF8.GetBytes(s));
