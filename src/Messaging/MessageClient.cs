@@ -153,6 +153,7 @@ namespace Messaging
 			// another thread, and if the calling thread has a synchronization context the callback
 			// is posted there, so that context must not be the blocked thread.
 			are.WaitOne();
+			are.Dispose();
 			return ret;
 		}
 

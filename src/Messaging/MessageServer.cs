@@ -131,6 +131,9 @@ namespace Messaging
 
 		        public void SendResponse(IMessage m, bool isFinal)
 		        {
+			        // Validation runs first, so an invalid message throws before the context is
+			        // marked final and nothing is written.
+			        m.Validate(m.MessageTypeName);
 			        if (isFinal)
 			        {
 				        if (_sentfinal)
@@ -143,9 +146,6 @@ namespace Messaging
 				        _sentfinal=true;
 			        }
 
-			        // Validation runs before queueing, so an invalid message throws and nothing is
-			        // written.
-			        m.Validate(m.MessageTypeName);
 			        _dis._thread.WriteResponse(m, isFinal, _requestid);
 			        if (!MessageHelper.IsMuted(m))
 				        Log.WriteTrace("SENT "+ StringMessageWriter.MessageToStringForLog(m));

@@ -73,8 +73,10 @@ namespace Messaging
 				if (!_syncwrites) {
 					if (_t != null)
 						throw new InvalidOperationException();
-					// The thread is given a 256 KB stack and runs in the background, so it does
-					// not keep the process alive.
+					// The stop flag is cleared before the thread starts, so a Stop that comes
+					// before the thread first runs is kept. The thread is given a 256 KB stack and
+					// runs in the background, so it does not keep the process alive.
+					_stop = false;
 					_t = new Thread(_Go, 4096*64);
 					_t.IsBackground = true;
 					_t.Start();
@@ -86,7 +88,6 @@ namespace Messaging
 		{
 			var msg = new _Message();
 
-			_stop = false;
 			// A timed-out dequeue only returns to the stop check; when the stop flag is set,
 			// queued messages that have not been written are left unwritten.
 			while (!_stop) {
