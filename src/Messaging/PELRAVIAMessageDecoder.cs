@@ -51,7 +51,10 @@ namespace Messaging {
             if(sub != null) {
               _r.Mark();
               DecodeOneMessage(sub, out sub_id, out sub_final);
-              m.SetField(field, sub);
+              try {
+                m.SetField(field, sub);
+              } catch(UnknownFieldException) {
+              }
             } else {
               /* If we didn't find the type, continue to the next message */
               Log.WriteError("Couldn't create message of type: " + _r.Name);

@@ -312,8 +312,8 @@ namespace PELRAVIA {
 						bool issooid = false;
 						bool isint = false;
 						// After a leading '0', a following x, g or s picks hex, guid or sooid
-						// form, and whitespace means a bare zero; any other character is kept and
-						// parsed as an ordinary number.
+						// form, and whitespace or '}' means a bare zero; any other character is
+						// kept and parsed as an ordinary number.
 						if (c == '0') {
 							c = _Read();
 							if (c == '\0') {
@@ -326,13 +326,15 @@ namespace PELRAVIA {
 								isguid = true;
 							} else if (c == 's') {
 								issooid = true;
-							} else if (char.IsWhiteSpace(c)) {
+							} else if (char.IsWhiteSpace(c) || c == '}') {
 								isint = true;
 							}
-							sb.Append(c);
-							c = _Read();
-							if (c == '\0') {
-								break;
+							if (!isint) {
+								sb.Append(c);
+								c = _Read();
+								if (c == '\0') {
+									break;
+								}
 							}
 						} else {
 							c = _Read();
@@ -358,6 +360,7 @@ namespace PELRAVIA {
 							string uidstr = hs.ToString();
 							kmstok.Type = _TokenType.Guid;
 							kmstok.GuidValue = new Guid(uidstr);
+							reuse = true;
 							yield return kmstok;
 							continue;
 						} 
@@ -376,6 +379,7 @@ namespace PELRAVIA {
 							// The "0x" prefix is cut before parsing; digits beyond eight hex
 							// places overflow Int32.Parse.
 							kmstok.IntValue = Int32.Parse(ints.Substring(2), System.Globalization.NumberStyles.HexNumber);
+							reuse = true;
 							yield return kmstok;
 							continue;
 						}
@@ -383,8 +387,8 @@ namespace PELRAVIA {
 						if (isint) {
 							kmstok.Type = _TokenType.Int;
 							kmstok.IntValue = 0;
-							// The whitespace after the zero is rescanned, which is harmless since
-							// whitespace is skipped.
+							// The whitespace or '}' after the zero is rescanned, so a brace still
+							// closes its list.
 							reuse = true;
 							yield return kmstok;
 							continue;
@@ -514,6 +518,8 @@ namespace PELRAVIA {
 								throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
 							}
 						}
+						// The character that ended the number is examined again.
+						reuse = true;
 						yield return kmstok;
 						continue;
 					}

@@ -83,7 +83,7 @@ namespace PELRAVIA
         public void WriteInt32(string name, int v)
         {
         	_Indent();
-        	_tw.Write(name + ' ' + v);
+        	_tw.Write(name + ' ' + v.ToString(NumberFormatInfo.InvariantInfo));
         }
         public void WriteInt64(string name, long v)
         {

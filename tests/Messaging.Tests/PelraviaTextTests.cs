@@ -100,5 +100,22 @@ namespace Messaging.Tests
 			r.Read();
 			Assert.Equal("C", r.Name);
 		}
+
+		[Fact]
+		public void NumbersRightBeforeABraceOrWrittenInAnyCultureAndUnknownTypedListsAreRead()
+		{
+			var m = PELRAVIAMessageHelper.DecodeTextMessage("V1 { Messaging.Tests.Ping { y:Sub { w 0x1F} v:Sub { z 0} x 3} }");
+			Assert.Equal(3, ((Ping)m).X);
+			string text = null;
+			Samples.InSwedish(() => text = Samples.Text(Samples.Full()));
+			Assert.Equal(Samples.Text(Samples.Full()), Samples.Text(PELRAVIAMessageHelper.DecodeTextMessage(text)));
+
+			var r = new PELRAVIA.TextReader(Samples.Stream("V1 { a { b 1} c 2 }"));
+			r.Read();
+			r.Read();
+			r.Skip();
+			Assert.True(r.Read());
+			Assert.Equal("c", r.Name);
+		}
 	}
 }
