@@ -220,7 +220,7 @@ namespace PELRAVIA {
 					
 					if (c == '<') {
 						// Read in base64 (ignoring whitespace)
-						_Token kmstok = new _Token {
+						_Token tok = new _Token {
 							Type = _TokenType.Base64Blob,
 							StartOff = _off,
 							StartLine = _line
@@ -246,8 +246,8 @@ namespace PELRAVIA {
 						}
 						// Whitespace inside the angle brackets is stripped first; invalid base64
 						// throws a FormatException from the converter, not a ParseException.
-						kmstok.Base64Value = Convert.FromBase64String(sb.ToString());
-						yield return kmstok;
+						tok.Base64Value = Convert.FromBase64String(sb.ToString());
+						yield return tok;
 						continue;
 					}
 
@@ -300,7 +300,7 @@ namespace PELRAVIA {
 					}
 
 					if (c == '-' || c == '+' || char.IsDigit(c)) {
-						_Token kmstok = new _Token {
+						_Token tok = new _Token {
 							StartOff = _off,
 							StartLine = _line
 						};
@@ -358,10 +358,10 @@ namespace PELRAVIA {
 								}
 							}
 							string uidstr = hs.ToString();
-							kmstok.Type = _TokenType.Guid;
-							kmstok.GuidValue = new Guid(uidstr);
+							tok.Type = _TokenType.Guid;
+							tok.GuidValue = new Guid(uidstr);
 							reuse = true;
-							yield return kmstok;
+							yield return tok;
 							continue;
 						} 
 
@@ -375,22 +375,22 @@ namespace PELRAVIA {
 							}
 							
 							string ints = sb.ToString();
-							kmstok.Type = _TokenType.Int;
+							tok.Type = _TokenType.Int;
 							// The "0x" prefix is cut before parsing; digits beyond eight hex
 							// places overflow Int32.Parse.
-							kmstok.IntValue = Int32.Parse(ints.Substring(2), System.Globalization.NumberStyles.HexNumber);
+							tok.IntValue = Int32.Parse(ints.Substring(2), System.Globalization.NumberStyles.HexNumber);
 							reuse = true;
-							yield return kmstok;
+							yield return tok;
 							continue;
 						}
 
 						if (isint) {
-							kmstok.Type = _TokenType.Int;
-							kmstok.IntValue = 0;
+							tok.Type = _TokenType.Int;
+							tok.IntValue = 0;
 							// The whitespace or '}' after the zero is rescanned, so a brace still
 							// closes its list.
 							reuse = true;
-							yield return kmstok;
+							yield return tok;
 							continue;
 						}
 
@@ -399,9 +399,9 @@ namespace PELRAVIA {
 							if (c == '\'' || c == '"' || c == '|' || c == '`') {
 								sb = new StringBuilder();
 								char quote = c;
-								kmstok.Type = _TokenType.Sooid;
-								kmstok.StartOff = _off;
-								kmstok.StartLine = _line;
+								tok.Type = _TokenType.Sooid;
+								tok.StartOff = _off;
+								tok.StartLine = _line;
 								c = _Read();
 								if (c == '\0') {
 									break;
@@ -433,11 +433,11 @@ namespace PELRAVIA {
 										yield break;
 									}
 								}
-								kmstok.SooidValue = Sooid.Parse(sb.ToString());
-								yield return kmstok;
+								tok.SooidValue = Sooid.Parse(sb.ToString());
+								yield return tok;
 								continue;
 							} else {
-								throw new ParseException("Bad quote start: " + c, kmstok.StartLine, kmstok.StartOff);
+								throw new ParseException("Bad quote start: " + c, tok.StartLine, tok.StartOff);
 							}
 						}
 
@@ -453,23 +453,23 @@ namespace PELRAVIA {
 							// Any character after a trailing 'l' is an error, so 'l' must end an
 							// Int64 literal such as "12l".
 							if (islong) {
-								throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+								throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 							}
 							if (c == 'l') {
 								if (islong) {
-									throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+									throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 								}
 								islong = true;
 							} else if (c == '.') {
 								if (isdouble) {
-									throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+									throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 								}
 								isdouble = true;
 							} else if (c == 'i' || c == 'n' || c == 'f' || c == 'a') {
 								isspecial = true;
 							} else if (c == 'e' || c == 'E') {
 								if (isexponent) {
-									throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+									throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 								}
 								isexponent = true;
 							}
@@ -484,43 +484,43 @@ namespace PELRAVIA {
 						if (isspecial) {
 							switch (sb.ToString()) {
 								case "+inf":
-									kmstok.Type = _TokenType.Double;
-									kmstok.DoubleValue = Double.PositiveInfinity;
+									tok.Type = _TokenType.Double;
+									tok.DoubleValue = Double.PositiveInfinity;
 									break;
 								case "-inf":
-									kmstok.Type = _TokenType.Double;
-									kmstok.DoubleValue = Double.NegativeInfinity;
+									tok.Type = _TokenType.Double;
+									tok.DoubleValue = Double.NegativeInfinity;
 									break;
 								default:
-									throw new ParseException("Bad special real: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+									throw new ParseException("Bad special real: " + sb.ToString(), tok.StartLine, tok.StartOff);
 							}
 						} else {
 							if (isexponent) {
 								isdouble = true;
 							}
 							if (islong && isdouble) {
-									throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+									throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 							}
 							try {
 								if (isdouble) {
-									kmstok.Type = _TokenType.Double;
-									kmstok.DoubleValue = Double.Parse(sb.ToString(), NumberFormatInfo.InvariantInfo);
+									tok.Type = _TokenType.Double;
+									tok.DoubleValue = Double.Parse(sb.ToString(), NumberFormatInfo.InvariantInfo);
 								} else if (islong) {
-									kmstok.Type = _TokenType.Int64;
+									tok.Type = _TokenType.Int64;
 									// The final 'l' is dropped before parsing; overflow raises
 									// OverflowException, which is not caught here.
-									kmstok.Int64Value = Int64.Parse(sb.ToString(0, sb.Length - 1), NumberFormatInfo.InvariantInfo);
+									tok.Int64Value = Int64.Parse(sb.ToString(0, sb.Length - 1), NumberFormatInfo.InvariantInfo);
 								} else {
-									kmstok.Type = _TokenType.Int;
-									kmstok.IntValue = Int32.Parse(sb.ToString(), NumberFormatInfo.InvariantInfo);
+									tok.Type = _TokenType.Int;
+									tok.IntValue = Int32.Parse(sb.ToString(), NumberFormatInfo.InvariantInfo);
 								} 
 							} catch(FormatException) {
-								throw new ParseException("Bad number: " + sb.ToString(), kmstok.StartLine, kmstok.StartOff);
+								throw new ParseException("Bad number: " + sb.ToString(), tok.StartLine, tok.StartOff);
 							}
 						}
 						// The character that ended the number is examined again.
 						reuse = true;
-						yield return kmstok;
+						yield return tok;
 						continue;
 					}
 				}
