@@ -214,33 +214,25 @@ namespace Messaging {
 
 
                 case 24:
-                    byte[] bytes;
-                    Guid ret;
                     try {
-                        bytes = Convert.FromBase64String(id.Replace("-", "/"));
-                        ret = new Guid(bytes);
+                        return new Guid(Convert.FromBase64String(id.Replace("-", "/")));
                     } catch (Exception ex) {
                         throw new Exception("UID {" + id + "} is not a base64 encoded GUID");
                     }
-                    return ret;
 
                 case 32:
-                    Guid g;
                     try {
-                        g = new Guid(id);
+                        return new Guid(id);
                     } catch (Exception ex) {
                         throw new Exception("UID {" + id + "} is not a GUID (but is 32 chars)");
                     }
-                    return g;
 
                 case 36:
-                    Guid r2;
                     try {
-                        r2 = new Guid(id);
+                        return new Guid(id);
                     } catch (Exception ex) {
                         throw new Exception("UID {" + id + "} is not a GUID (but is 36 chars)");
                     }
-                    return r2;
 
                 default:
                     throw new Exception("UID {" + id + "} is not a GUID (len is " + id.Length + ")");

@@ -60,7 +60,7 @@ namespace Messaging
 				}
 
 				// A zero or negative wait returns at once without blocking.
-				if (towait > new TimeSpan(0))
+				if (towait > TimeSpan.Zero)
 				{
 					if (Monitor.Wait(_q, towait))
 					{

@@ -447,7 +447,7 @@ namespace Messaging
         {
             for (int i = 0; i < bytes.Length; ++i)
             {
-                _hash ^= (byte)bytes[i];
+                _hash ^= bytes[i];
                 _hash *= 1099511628211;
             }
         }

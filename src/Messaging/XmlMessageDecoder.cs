@@ -53,8 +53,8 @@ namespace Messaging {
         /// </summary>
         IMessage DecodeCommon(out int requestId, out bool isFinal) {
 
-            bool gotone, found;
-            string typename;
+            bool found;
+            string requestidtext;
             IMessage ret;
 
             // Starts from non-final so that end of stream reports not final. When a message is
@@ -65,11 +65,10 @@ namespace Messaging {
             do {
 
                 found = _r.Read();
-                gotone = found;
 
             } while (found && _r.NodeType != XmlNodeType.Element);
 
-            if (!gotone) {
+            if (!found) {
                 return null;
             }
 
@@ -84,9 +83,9 @@ namespace Messaging {
 
             isFinal = (this._r.GetAttribute("nonfinal") != "true");
 
-            typename = this._r.GetAttribute("requestid");
+            requestidtext = this._r.GetAttribute("requestid");
 
-            requestId = typename == null ? 0 : int.Parse(typename);
+            requestId = requestidtext == null ? 0 : int.Parse(requestidtext);
 
             ret = MessageTypeManager.GetInstance(this._r.GetAttribute("type"));
 

@@ -90,7 +90,7 @@ namespace Messaging {
         #region utilities
         internal void BeginMessage(string typename, bool isFinal, int requestId) {
             _xw.WriteStartElement("message");
-            _xw.WriteAttributeString("type", typename.ToString());
+            _xw.WriteAttributeString("type", typename);
 
             // Attributes are written only when they differ from the defaults. The decoder treats a
             // missing nonfinal as final and a missing requestid as 0.

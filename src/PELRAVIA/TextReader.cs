@@ -235,8 +235,7 @@ namespace PELRAVIA {
 				_states.Peek().MarkCount--;
 				return false;
 			}
-			bool b = _Read();			
-			return b;
+			return _Read();
 		}
 
 

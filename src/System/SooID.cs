@@ -168,8 +168,7 @@ namespace System
             }
             else
             {
-                // count is 16 or less on this path, so the byte cast loses nothing.
-                _length = (byte)count;
+                _length = count;
                 for(int a=0;a<count;a++)
                 {
                     switch(a)
