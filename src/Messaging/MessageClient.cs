@@ -70,13 +70,13 @@ namespace Messaging
 				// Ids start at 1 and increase by one per callback request.
 				respid = _responseId++;
 				{
-					var xt = SynchronizationContext.Current;
+					var context = SynchronizationContext.Current;
 					// When the sender has a synchronization context, the callback is posted back
 					// to it instead of running on the dispatch thread.
-					if (xt == null)
+					if (context == null)
 						_pendingResponses[respid] = cb;
 					else
-						_pendingResponses[respid] = (mm, isf) => xt.Post(_ => cb(mm, isf), null);
+						_pendingResponses[respid] = (mm, isf) => context.Post(_ => cb(mm, isf), null);
 				}
 			}
 

@@ -25,9 +25,9 @@ namespace Messaging
 		        _enc=enc;
 		        // Replies are queued to this helper rather than written inline; the 200 ms span is
 		        // passed to it unexplained here.
-		        _thread=new MessageWriteHelper(enc, syncwrites,new TimeSpan(0,0,0,0,200));
+		        _writethread=new MessageWriteHelper(enc, syncwrites,new TimeSpan(0,0,0,0,200));
 
-		        _thread.Start();	
+		        _writethread.Start();	
 	        }
 
             public MessageServer(IMessageDecoder dec, IMessageEncoder enc)
@@ -73,7 +73,7 @@ namespace Messaging
         			
 			        try
 			        {
-				        _thread.Stop();
+				        _writethread.Stop();
 			        }
 			        catch {}
 		        }
@@ -91,7 +91,7 @@ namespace Messaging
 
 	        private IMessageDecoder _dec;
 	        private IMessageEncoder _enc;
-	        private MessageWriteHelper _thread;
+	        private MessageWriteHelper _writethread;
 	        public event MessageDispatchCallback DispatchRequest;
 
 
@@ -103,27 +103,27 @@ namespace Messaging
             public class RequestContext : IRequestContext
 	        {
 		        private int _requestid;
-		        private MessageServer _dis;
+		        private MessageServer _server;
 		        private bool _sentfinal=false;
 
 
 		        public event RequestContextDiedDelegate Died;
 
 
-		        public RequestContext(MessageServer dis, int requestid)
+		        public RequestContext(MessageServer server, int requestid)
 		        {
 
 			        _requestid=requestid;
-			        _dis=dis;
+			        _server=server;
 
 			        // Subscribing keeps this context reachable from the server until it sends a
 			        // final reply or the server dies.
-			        _dis.Died+=new MessageServerDiedDelegate(_dis_Died);
+			        _server.Died+=new MessageServerDiedDelegate(_server_Died);
 		        }
 
-		        private void _dis_Died()
+		        private void _server_Died()
 		        {
-			        _dis.Died-= new MessageServerDiedDelegate(_dis_Died);
+			        _server.Died-= new MessageServerDiedDelegate(_server_Died);
 
 			        if (Died!=null)
 				        Died(this);
@@ -141,12 +141,12 @@ namespace Messaging
         				
 				        // After the final reply the context no longer needs shutdown notice, so it
 				        // unsubscribes.
-				        _dis.Died-= new MessageServerDiedDelegate(_dis_Died);
+				        _server.Died-= new MessageServerDiedDelegate(_server_Died);
 
 				        _sentfinal=true;
 			        }
 
-			        _dis._thread.WriteResponse(m, isFinal, _requestid);
+			        _server._writethread.WriteResponse(m, isFinal, _requestid);
 			        if (!MessageHelper.IsMuted(m))
 				        Log.WriteTrace("SENT "+ StringMessageWriter.MessageToStringForLog(m));
 		        }
@@ -209,7 +209,7 @@ namespace Messaging
 	        public void SendUnsolicitedResponse(IMessage m)
 	        {
 		        // Request id 0 marks a reply not tied to any request; it is always final.
-		        this._thread.WriteResponse(m, true, 0);
+		        this._writethread.WriteResponse(m, true, 0);
 	        }
 
 	        #endregion

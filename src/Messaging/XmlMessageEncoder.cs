@@ -139,7 +139,7 @@ namespace Messaging {
         /// reference. Example: "a&lt;b" becomes "a&amp;#60;b". Since the result is written with
         /// WriteRaw, this keeps it well-formed.
         /// </summary>
-        private static string fix(string s) {
+        private static string _Escape(string s) {
 
             StringBuilder ret = new StringBuilder();
 
@@ -161,7 +161,7 @@ namespace Messaging {
 
         private static void _WriteElementString(System.Xml.XmlWriter xw, string name, string val) {
             xw.WriteStartElement(name);
-            xw.WriteRaw(fix(val));
+            xw.WriteRaw(_Escape(val));
             xw.WriteEndElement();
         }
 
