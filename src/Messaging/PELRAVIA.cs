@@ -472,26 +472,20 @@ namespace Messaging
 
         public void WriteField(string name, Double value)
         {
-            {
-                // Only the 32-bit hash code of the double is hashed, so distinct doubles with
-                // equal hash codes add the same bytes.
-                _HashData(value.GetHashCode());
-            }
+            // Only the 32-bit hash code of the double is hashed, so distinct doubles with
+            // equal hash codes add the same bytes.
+            _HashData(value.GetHashCode());
         }
 
         public void WriteField(string name, Byte[] value)
         {
-            {
-                foreach (var b in value)
-                    _HashData(b);
-            }
+            foreach (var b in value)
+                _HashData(b);
         }
 
         public void WriteField(string name, bool value)
         {
-            {
-                _HashData(value ? (byte)1 : (byte)0);
-            }
+            _HashData(value ? (byte)1 : (byte)0);
         }
 
         public void WriteField(string name, Guid value)

@@ -576,8 +576,8 @@ namespace System
         public int CompareTo(Sooid other) {
             if(_type<other._type) return -1;
             if(_type>other._type) return 1;
-            if((byte)_datatype<(byte)other._datatype) return -1;
-            if((byte)_datatype>(byte)other._datatype) return 1;
+            if(_datatype<other._datatype) return -1;
+            if(_datatype>other._datatype) return 1;
             if(_length<other._length) return -1;
             if(_length>other._length) return 1;
             // Inline payloads compare as signed long or Guid values of the padded slot, not
