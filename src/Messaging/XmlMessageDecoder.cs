@@ -91,26 +91,10 @@ namespace Messaging {
 
             if (ret == null) {
 
-                string xmlname = this._r.Name;
-                int depth = this._r.Depth;
-
                 Base.Log.WriteError(string.Format("Invalid Type while decoding message: {0}", this._r.GetAttribute("type")));
 
-                // An empty element has no end tag, so there is nothing more to eat.
-                if (this._r.IsEmptyElement) {
-                    return null;
-                }
-
                 // eat the rest of this message, so we are back in sync with the message stream
-                while (this._r.Read()) {
-                    // The element name and its depth must both match, so a nested element with the
-                    // same name does not end the skip early.
-                    if (this._r.NodeType == XmlNodeType.EndElement) {
-                        if (this._r.Name == xmlname && this._r.Depth == depth) {
-                            break;
-                        }
-                    }
-                }
+                _SkipElement();
 
                 return null;
             }
@@ -118,6 +102,29 @@ namespace Messaging {
             DecodeIntoMessage(ret);
 
             return ret;
+        }
+
+        /// <summary>
+        /// Reads to the end tag of the element the reader is on, or stays on an empty element,
+        /// which has none. The element name and its depth must both match, so a nested element
+        /// with the same name does not end the skip early.
+        /// </summary>
+        void _SkipElement() {
+
+            if (this._r.IsEmptyElement) {
+                return;
+            }
+
+            string xmlname = this._r.Name;
+            int depth = this._r.Depth;
+
+            while (this._r.Read()) {
+                if (this._r.NodeType == XmlNodeType.EndElement) {
+                    if (this._r.Name == xmlname && this._r.Depth == depth) {
+                        break;
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -130,7 +137,6 @@ namespace Messaging {
             IMessage subm;
             string stype;
             string name;
-            int depth;
 
             string mname = this._r.Name;
             int mdepth = this._r.Depth;
@@ -154,12 +160,12 @@ namespace Messaging {
 
                         subm = null;
 
-                        // A nested object the message does not recognise is read into a message
-                        // that is then dropped, so its child elements are skipped.
+                        // A nested object the message does not recognise is skipped with its
+                        // child elements.
                         try {
                             subm = m.MakeObjectField(this._r.Name);
                         } catch (UnknownFieldException ex) {
-                            subm = new DynamicMessage();
+                            _SkipElement();
                         }
 
                         if (subm != null) {
@@ -178,21 +184,9 @@ namespace Messaging {
 
                         if (subm == null) {
 
-                            string xmlname = this._r.Name;
-                            depth = this._r.Depth;
-
                             Base.Log.WriteError(string.Format("Invalid Type while decoding message: {0}", stype));
-                            if (this._r.IsEmptyElement) {
-                                continue;
-                            }
                             // eat the rest of this message, so we are back in sync with the message stream
-                            while (this._r.Read()) {
-                                if (this._r.NodeType == XmlNodeType.EndElement) {
-                                    if (this._r.Name == xmlname && this._r.Depth == depth) {
-                                        break;
-                                    }
-                                }
-                            }
+                            _SkipElement();
 
                             continue;
                         }

@@ -66,7 +66,7 @@ namespace Messaging.Tests
 		}
 
 		/// <summary>
-		/// Runs a where the decimal separator is a comma and the minus sign is U+2212.
+		/// Runs a in a culture where the decimal separator is a comma and the minus sign is U+2212.
 		/// </summary>
 		public static void InSwedish(Action a)
 		{
